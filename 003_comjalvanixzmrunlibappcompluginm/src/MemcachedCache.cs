@@ -1,0 +1,109 @@
+using System;
+using Enyim.Caching;
+using Enyim.Caching.Configuration;
+using Enyim.Caching.Memcached;
+using System.Collections.Concurrent;
+using Microsoft.Extensions.Logging;
+using System.Collections.Generic;
+using com.jalvanix.zmrunlib.appcom.common.framework;
+
+namespace com.jalvanix.zmrunlib.appcom.plugin.memcached
+{
+	public class MemcachedCache : BaseCache
+	{
+		private static readonly ILoggerFactory _loggerFacotry = new LoggerFactory();
+		//必须是单体对象缓存，否则在nginx并发压力的时候会使memcached的连接数持续增长导致瞬间就全部memcached的连接数
+        public static ConcurrentDictionary<string, MemcachedCache> CacheInstanceDic = new ConcurrentDictionary<string, MemcachedCache>();
+        public MemcachedClient ObjCache {get;set;}
+		public static BaseCache CreateByConfig(ZmHash cacheConfig){
+			string host = "127.0.0.1";
+			string host_code = cacheConfig.GetStringValue("host");
+			if(!string.IsNullOrEmpty(host_code)){host = host_code;}
+			
+			int port = 11211;
+			int port_code = cacheConfig.GetIntValue("port");
+			if(port_code>0){port = port_code;}
+			
+			int share = 0;
+			int share_code = cacheConfig.GetIntValue("share");
+			if(share_code>0){share = share_code;}
+			
+			string key = host+"__"+port.ToString()+"__"+share.ToString();
+			// Returns the pooled instance so that repeated calls reuse one client instead of
+			// opening new connections.
+			if(CacheInstanceDic.ContainsKey(key)){return CacheInstanceDic[key];}
+			
+			MemcachedCache objCache = new MemcachedCache();
+			MemcachedClientOptions memcachedOptions = new MemcachedClientOptions();
+			memcachedOptions.AddServer(host, port);
+			MemcachedClientConfiguration memcachedClientConfiguration = new MemcachedClientConfiguration(_loggerFacotry,memcachedOptions);
+			var memcachedClient = new MemcachedClient(_loggerFacotry, memcachedClientConfiguration);
+			
+			objCache.ObjCache = memcachedClient;
+			objCache.IsSharedCache = share>0;
+			// TryAdd keeps whichever instance was stored first, but this call still returns its
+			// own new object if another thread added the key in between.
+			CacheInstanceDic.TryAdd(key, objCache);
+			
+			return objCache;
+		}
+		
+		
+		public override string GetCacheString(string CacheKey)
+		{
+			string key = ConvertCacheKey(CacheKey);
+			// The "as" cast gives null both for a missing key and for a stored value that is not a
+			// string.
+			return ObjCache.Get(key) as string;
+		}
+		
+		public override void SetCacheString(string CacheKey,string objObject)
+		{
+			string key = ConvertCacheKey(CacheKey);
+			// Default lifetime of 2*60*60 = 7200 seconds, two hours.
+			ObjCache.Set(key, objObject,2*60*60);
+		}
+		
+		public override void SetCacheStringSeconds(string CacheKey,string objObject,int Seconds)
+		{
+			string key = ConvertCacheKey(CacheKey);
+			// Splits Seconds into hours, minutes and seconds for the TimeSpan; for example 3725
+			// gives 1h 2m 5s, the same duration as Seconds.
+			ObjCache.Set(key, objObject,new TimeSpan(Seconds/(60*60),(Seconds%(60*60))/60,Seconds%60));
+		}
+		
+		public override void RemoveCache(string CacheKey)
+		{
+			string key = ConvertCacheKey(CacheKey);
+			ObjCache.Remove(key);
+		}
+		
+		public static ZmReturnMsg Test(string host, int port)
+		{
+			ZmHash cacheConfig = new ZmHash();
+			cacheConfig.Add("host", host);
+			cacheConfig.Add("port", port);
+			BaseCache socketCache = MemcachedCache.CreateByConfig(cacheConfig);
+			// Writes a fixed key and reads it back, so the returned message carries
+			// "memcachedTestData" when the server round trip works.
+			socketCache.SetCacheString("memcachedkey", "memcachedTestData");
+			return ZmReturnMsg.OkMsg(socketCache.GetCacheString("memcachedkey"));
+		}
+		
+		public static void TestBak()
+		{
+			ZmHash cacheConfig = new ZmHash();
+			cacheConfig.Add("host", "172.24.40.79");
+			BaseCache objCache = CreateByConfig(cacheConfig);
+			
+            string hashKey = "myhash";
+            ZmHash hash = new ZmHash(){{"hello","word"},{"myint",123}};
+            objCache.SetCacheHash(hashKey, hash);
+            Console.WriteLine(com.jalvanix.zmrunlib.appcom.common.util.JsonHelper.HashToJson(objCache.GetCacheHash(hashKey)));
+		}
+		
+		public static void TestRaw()
+		{
+		}
+	}
+}
