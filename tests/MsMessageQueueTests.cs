@@ -45,8 +45,8 @@ public class MsMessageQueueTests
         Assert.False(MsMessageQueue.Test("", "hello").IsStatusOk());
 
         string output = ConsoleRun.Capture(MsMessageQueue.TestRaw);
-        Assert.Contains(@".\Private$\SampleQueueMSMQ", output);
-        Assert.Contains(@"Private$\SampleQueueMSMQ", output.Replace(@".\Private$\SampleQueueMSMQ", ""));
+        Assert.Contains(@":.\Private$\SampleQueueMSMQ", output);
+        Assert.Contains(@":Private$\SampleQueueMSMQ", output);
         var queue = MsMessageQueue.CreateQueue(@".\Private$\SampleQueueMSMQ", false, false, null);
         Assert.Equal("MSMQ Private Message", queue.GetStringMessage(null));
         Assert.StartsWith("Sending MSMQ private message", queue.GetStringMessage(null));
