@@ -1,5 +1,7 @@
 // Stand-in for the MSMQ client (MSMQ.Messaging), a Windows service that can't run here: only the
-// members that MsMessageQueue calls. Its queues live in the process, by path.
+// members that MsMessageQueue calls. Its queues live in the process, by path. As in MSMQ, a
+// receive that times out throws, and a body is read through the queue's formatter: the default XML
+// formatter reads only the target types it was given.
 using System;
 using System.Collections.Concurrent;
 
@@ -7,12 +9,51 @@ namespace MSMQ.Messaging
 {
     public class Message
     {
-        public object Body { get; set; }
+        private object body;
+
+        public object Body
+        {
+            get => Formatter is XmlMessageFormatter xml && Array.IndexOf(xml.TargetTypes, body.GetType()) < 0
+                ? throw new InvalidOperationException("The XML formatter has no target type " + body.GetType())
+                : body;
+            set => body = value;
+        }
+
         public string Label { get; set; }
+        public object Formatter { get; set; }
     }
 
     public class BinaryMessageFormatter
     {
+    }
+
+    public class XmlMessageFormatter
+    {
+        public Type[] TargetTypes { get; }
+
+        public XmlMessageFormatter() : this(new Type[0])
+        {
+        }
+
+        public XmlMessageFormatter(Type[] targetTypes)
+        {
+            TargetTypes = targetTypes;
+        }
+    }
+
+    public enum MessageQueueErrorCode
+    {
+        IOTimeout,
+    }
+
+    public class MessageQueueException : Exception
+    {
+        public MessageQueueErrorCode MessageQueueErrorCode { get; }
+
+        public MessageQueueException(MessageQueueErrorCode code) : base("Timeout for the requested operation has expired.")
+        {
+            MessageQueueErrorCode = code;
+        }
     }
 
     public class MessageQueue : IDisposable
@@ -22,7 +63,7 @@ namespace MSMQ.Messaging
 
         public string Path { get; }
         public string Label { get; set; }
-        public object Formatter { get; set; }
+        public object Formatter { get; set; } = new XmlMessageFormatter();
 
         public MessageQueue(string path)
         {
@@ -58,10 +99,15 @@ namespace MSMQ.Messaging
             queues[Path].Add(new Message() { Body = body, Label = label });
         }
 
-        /// <summary>The oldest message, or null when none came within the timeout.</summary>
+        /// <summary>The oldest message, read through this queue's formatter.</summary>
         public Message Receive(TimeSpan timeout)
         {
-            return queues[Path].TryTake(out Message message, timeout) ? message : null;
+            if (!queues[Path].TryTake(out Message message, timeout))
+            {
+                throw new MessageQueueException(MessageQueueErrorCode.IOTimeout);
+            }
+            message.Formatter = Formatter;
+            return message;
         }
 
         public void Dispose()

@@ -1,5 +1,6 @@
 using System;
 using System.Text;
+using System.Threading.Tasks;
 using com.jalvanix.zmrunlib.appcom.common.framework;
 using com.jalvanix.zmrunlib.appcom.plugin.msmsgqueue;
 using Xunit;
@@ -36,6 +37,8 @@ public class MsMessageQueueTests
         var binary = MsMessageQueue.CreateQueue(NewPath(), true, true, null);
         binary.PublishByteArrayMessage(Encoding.UTF8.GetBytes("bytes"), null);
         Assert.Equal("bytes", Encoding.UTF8.GetString(binary.GetByteArrayMessage(null)));
+        // An empty queue gives null once the minute's wait is over.
+        Parallel.Invoke(() => Assert.Null(consumer.GetStringMessage(null)), () => Assert.Null(binary.GetByteArrayMessage(null)));
     }
 
     [Fact]

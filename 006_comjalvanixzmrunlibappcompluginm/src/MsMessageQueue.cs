@@ -35,6 +35,9 @@ public class MsMessageQueue
 			if (isBinary) {
 				queue.Formatter = new BinaryMessageFormatter();
 			}
+			else {
+				queue.Formatter = new XmlMessageFormatter(new Type[] { typeof(string), typeof(byte[]) });
+			}
 		}
 		catch {
 			createQueueOk = false;
@@ -43,7 +46,13 @@ public class MsMessageQueue
 	}
 
 	public override string GetStringMessage(ZmHash config) {
-		Message m = queue.Receive(new TimeSpan(0, 1, 0)); // 等待一分钟
+		Message m = null;
+		try {
+			m = queue.Receive(new TimeSpan(0, 1, 0)); // 等待一分钟
+		}
+		catch (MessageQueueException e) when (e.MessageQueueErrorCode == MessageQueueErrorCode.IOTimeout) {
+			// no message within the minute
+		}
 		if (m is null) {
 			return null;
 		}
@@ -61,7 +70,13 @@ public class MsMessageQueue
 	}
 
 	public override byte[] GetByteArrayMessage(ZmHash config) {
-		Message m = queue.Receive(new TimeSpan(0, 1, 0)); // 等待一分钟
+		Message m = null;
+		try {
+			m = queue.Receive(new TimeSpan(0, 1, 0)); // 等待一分钟
+		}
+		catch (MessageQueueException e) when (e.MessageQueueErrorCode == MessageQueueErrorCode.IOTimeout) {
+			// no message within the minute
+		}
 		if (m is null) {
 			return null;
 		}
@@ -76,6 +91,9 @@ public class MsMessageQueue
 		bool isBinary = false;
 		try {
 			BaseMessageQueue bmq = CreateQueue(queueName, isProducer, isBinary, config);
+			if (!bmq.createQueueOk) {
+				return ZmReturnMsg.ErrorMsg(bmq.createQueueErrorMessage);
+			}
 			bmq.PublishStringMessage(msg, config);
 			return ZmReturnMsg.OkMsg("创建了队列：" + queueName + "并发送了消息：" + msg);
 		}
@@ -96,7 +114,7 @@ public class MsMessageQueue
 			}
 		}
 		if (MessageQueue.Exists(@".\Private$\SampleQueueMSMQ")) {
-			MessageQueue mq = new MessageQueue(@".\Private$\SampleQueueMSMQ");
+			using MessageQueue mq = new MessageQueue(@".\Private$\SampleQueueMSMQ");
 			if (mq.CanWrite) {
 				mq.Send("Sending MSMQ private message" + DateTime.Now.ToLongDateString(),
 					@"SampleQueueMSMQ");
