@@ -28,6 +28,28 @@ public class RabbitMsgQueueTests
         Assert.Equal(new byte[] { 1, 2, 3 }, RabbitMsgQueue.GetReturnMsgBytesData(RabbitMsgQueue.GetOneByteArrayMessage(queue, config)));
     }
 
+    static int OpenConnections()
+    {
+        var info = new System.Diagnostics.ProcessStartInfo("rabbitmqctl", "list_connections -q --no-table-headers name") { RedirectStandardOutput = true };
+        using var process = System.Diagnostics.Process.Start(info);
+        string output = process.StandardOutput.ReadToEnd();
+        process.WaitForExit();
+        return output.Split('\n', StringSplitOptions.RemoveEmptyEntries).Length;
+    }
+
+    [Fact]
+    public void OneShotHelpersCloseTheirConnections()
+    {
+        int before = OpenConnections();
+        string queue = NewQueue();
+        RabbitMsgQueue.PublicOneStringMessage(queue, "hello", config);
+        RabbitMsgQueue.GetOneStringMessage(queue, config);
+        RabbitMsgQueue.GetOneStringMessage(queue, config);
+        Assert.ThrowsAny<Exception>(() => RabbitMsgQueue.GetOneStringMessage(NewQueue(), config));
+        RabbitMsgQueue.Test(queue, "check");
+        Assert.True(OpenConnections() <= before);
+    }
+
     [Fact]
     public void QueueObjectPublishesAndGets()
     {

@@ -17,12 +17,19 @@ namespace com.jalvanix.zmrunlib.appcom.plugin.rabbitmsgqueue
         {
             var retMsg = ZmReturnMsg.OkMsg();
             RabbitMsgQueue mq = CreateProducerQueue(queueName, config);
-            if (! mq.createQueueOk)
+            try
             {
-                return ZmReturnMsg.ErrorMsg(mq.createQueueErrorMessage!);
+                if (! mq.createQueueOk)
+                {
+                    return ZmReturnMsg.ErrorMsg(mq.createQueueErrorMessage!);
+                }
+                mq.PublishByteArrayMessage(message, config);
+                return retMsg;
             }
-            mq.PublishByteArrayMessage(message, config);
-            return retMsg;
+            finally
+            {
+                mq.CloseQueue();
+            }
         }
         public static ZmReturnMsg PublicOneStringMessage(string queueName, string message, ZmHash config)
         {
@@ -33,21 +40,28 @@ namespace com.jalvanix.zmrunlib.appcom.plugin.rabbitmsgqueue
         {
             var retMsg = ZmReturnMsg.OkMsg();
             RabbitMsgQueue mq = CreateConsumerQueue(queueName, config);
-            if (!mq.createQueueOk)
+            try
             {
-                return ZmReturnMsg.ErrorMsg(mq.createQueueErrorMessage!);
+                if (!mq.createQueueOk)
+                {
+                    return ZmReturnMsg.ErrorMsg(mq.createQueueErrorMessage!);
+                }
+                var data = mq.GetByteArrayMessage(config);
+                if (!mq.hasGetMessageOk)
+                {
+                    // An empty queue and a successful connection still give an error status, with the
+                    // fixed text "nomsg".
+                    return ZmReturnMsg.ErrorMsg("nomsg");
+                }
+                // The body is stored under "data" so GetReturnMsgBytesData and GetOneStringMessage can
+                // read it back by that key.
+                retMsg.Add("data", data!);
+                return retMsg;
             }
-            var data = mq.GetByteArrayMessage(config);
-            if (!mq.hasGetMessageOk)
+            finally
             {
-                // An empty queue and a successful connection still give an error status, with the
-                // fixed text "nomsg".
-                return ZmReturnMsg.ErrorMsg("nomsg");
+                mq.CloseQueue();
             }
-            // The body is stored under "data" so GetReturnMsgBytesData and GetOneStringMessage can
-            // read it back by that key.
-            retMsg.Add("data", data!);
-            return retMsg;
         }
         public static ZmReturnMsg GetOneStringMessage(string queueName, ZmHash config)
         {
@@ -221,6 +235,7 @@ namespace com.jalvanix.zmrunlib.appcom.plugin.rabbitmsgqueue
             {
                 BaseMessageQueue mq = CreateQueue(queueName, isProducer, isBinary, hash);
                 mq.PublishStringMessage(msg, hash);
+                mq.CloseQueue();
                 // Reaching this line means the queue was set up and the publish call returned. Any
                 // exception on the way is turned into an error status instead.
                 return ZmReturnMsg.OkMsg("创建了队列：" + queueName + "并发送了消息：" + msg);
