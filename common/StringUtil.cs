@@ -11,10 +11,5 @@ namespace com.jalvanix.zmrunlib.appcom.common.util
         {
             return str != null && str.Contains(part);
         }
-
-        public static string Replace(string str, string oldValue, string newValue)
-        {
-            return str?.Replace(oldValue, newValue);
-        }
     }
 }

@@ -1,6 +1,7 @@
 // Stand-in for the Oracle client (Oracle.ManagedDataAccess.Client), which needs an Oracle server
 // that can't run here: only the members that OracleProvider calls. It hands the SQL on to SQLite;
 // the Data Source names the SQLite database file.
+using System;
 using System.Data;
 using System.Data.Common;
 using Microsoft.Data.Sqlite;
@@ -48,8 +49,20 @@ namespace Oracle.ManagedDataAccess.Client
 
     public class OracleParameter : SqliteParameter
     {
-        public OracleParameter(string name, SqliteType type, int size) : base(name, type, size)
+        /// <summary>A size of 0, as Oracle takes it, means none was given: the value is bound whole.</summary>
+        public OracleParameter(string name, SqliteType type, int size) : base(name, type)
         {
+            if (size != 0)
+            {
+                Size = size;
+            }
+        }
+
+        /// <summary>Oracle's Single, bound here as Real, holds a value in single precision.</summary>
+        public override object Value
+        {
+            get => base.Value;
+            set => base.Value = SqliteType == SqliteType.Real && value is not (null or DBNull) ? Convert.ToSingle(value) : value;
         }
 
         /// <summary>SQLite binds input only; the direction is kept for the caller.</summary>

@@ -48,12 +48,13 @@ public class OracleProviderTests
         var connection = provider.GetConnection();
         var cmd = provider.CreateCommand(connection);
         Assert.Same(connection.Connection, cmd.Connection);
-        cmd.CommandText = provider.ProcessCommandText("select @num, @text, @none, @result");
-        Assert.Equal("select :num, :text, :none, :result", cmd.CommandText);
+        cmd.CommandText = provider.ProcessCommandText("select @num, @text, @none, @result, @exact");
+        Assert.Equal("select :num, :text, :none, :result, :exact", cmd.CommandText);
         provider.AddCmdParam(cmd, new ZmSqlParam() { ParamName = "num", DataType = "INT" }, 5);
         provider.AddCmdParam(cmd, new ZmSqlParam() { ParamName = "text", DataType = "VARCHAR", LenSize = 9000 }, "long");
         provider.AddCmdParam(cmd, new ZmSqlParam() { ParamName = "none", DataType = "DATE" }, null);
         provider.AddCmdParam(cmd, new ZmSqlParam() { ParamName = "result", DataType = "INT", InOutType = ParameterDirection.Output }, 0);
+        provider.AddCmdParam(cmd, new ZmSqlParam() { ParamName = "exact", DataType = "NUMERIC" }, 0.1234567890123456789m);
         var parameters = ((Oracle.ManagedDataAccess.Client.OracleCommand)cmd).Parameters;
         Assert.Equal(-1, parameters[":text"].Size);
         Assert.Equal(ParameterDirection.Input, parameters[":num"].Direction);
@@ -61,17 +62,19 @@ public class OracleProviderTests
 
         var table = new DataTable();
         provider.CreateDbDataAdapter(cmd).Fill(table);
-        Assert.Equal(new object[] { 5L, "long", DBNull.Value, 0L }, table.Rows[0].ItemArray);
+        Assert.Equal(new object[] { 5L, "long", DBNull.Value, 0L }, table.Rows[0].ItemArray[..4]);
+        Assert.Equal(0.1234567890123456789m, Convert.ToDecimal(table.Rows[0][4]));
     }
 
     [Fact]
     public void PagingWrapsARowNumQuery()
     {
-        Assert.Equal("select a,b from  ( select IT.* ,RowNum  rn  from emp IT  where RowNum<=30 and x=1 order by  a   )   where  rn>10 ",
-            sql.SqlSelectStartLimit(10, 20, "emp", "x=1", "a", "a", "b"));
-        Assert.Equal("select e.a from  ( select e.* ,RowNum  rn  from emp e where RowNum<=5    )   e ",
+        // Rows are filtered and sorted before RowNum numbers and caps them.
+        Assert.Equal("select a,b from  ( select IT.* ,RowNum  rn  from ( select IT.* from emp IT  where x=1 or y=2 order by  a ) IT where RowNum<=30    )   where  rn>10 ",
+            sql.SqlSelectStartLimit(10, 20, "emp", "x=1 or y=2", "a", "a", "b"));
+        Assert.Equal("select e.a from  ( select e.* ,RowNum  rn  from ( select e.* from emp e ) e where RowNum<=5    )   e ",
             sql.SqlSelectStartLimit(0, 5, "emp e", null, null, "e.a"));
-        Assert.Equal("select a from  ( select IT.* ,RowNum  rn  from emp IT  where x=1   )  ",
+        Assert.Equal("select a from  ( select IT.* ,RowNum  rn  from ( select IT.* from emp IT  where x=1 ) IT   )  ",
             sql.SqlSelectStartLimit(0, 0, "emp", "x=1", null, "a"));
         Assert.Equal(sql.SqlSelectStartLimit(0, 3, "emp", "", "", "a"), sql.SqlSelectTop(3, "emp", "", "", "a"));
     }
@@ -81,9 +84,9 @@ public class OracleProviderTests
     {
         Assert.Equal("select a,b from t where x=1 order by  a", sql.SqlSelect("t", "x=1", "a", "a", "b"));
         Assert.Equal("select a from t", sql.SqlSelect("t", null, "", "a"));
-        Assert.Equal(" CONCAT(a,b) ", sql.SqlConcat("a", "b"));
-        Assert.Equal(" ifnull(a,0) ", sql.SqlIsNull("a", "0"));
-        Assert.Equal("  cast(a as char)  ", sql.SqlCastVarchar("a", 10));
+        Assert.Equal(" (a || b || c) ", sql.SqlConcat("a", "b", "c"));
+        Assert.Equal(" nvl(a,0) ", sql.SqlIsNull("a", "0"));
+        Assert.Equal("  cast(a as varchar2(10))  ", sql.SqlCastVarchar("a", 10));
         Assert.Equal("", sql.QuoteName(null));
         Assert.Equal("name", sql.QuoteName("name"));
         Assert.Equal(" ", sql.SqlSelectAs());

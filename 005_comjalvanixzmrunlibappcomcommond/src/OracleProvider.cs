@@ -1,5 +1,6 @@
 using System;
 using System.Data.Common;
+using System.Text.RegularExpressions;
 using Oracle.ManagedDataAccess.Client;
 using com.jalvanix.zmrunlib.appcom.common.db;
 using com.jalvanix.zmrunlib.appcom.common.framework;
@@ -98,7 +99,7 @@ namespace com.jalvanix.zmrunlib.appcom.common.db
                 case "DATE":
                     return OracleDbType.Date;
                 case "NUMERIC":
-                    return OracleDbType.Single;
+                    return OracleDbType.Decimal;
                 case "INT":
                     return OracleDbType.Int32;
                 case "LONG":
@@ -143,17 +144,17 @@ namespace com.jalvanix.zmrunlib.appcom.common.db
 
         public override String SqlCastVarchar(String field, int len)
         {
-            return "  cast(" + field + " as char)  ";
+            return "  cast(" + field + " as varchar2(" + len + "))  ";
         }
 
         public override String SqlConcat(params String[] fields)
         {
-            return " CONCAT(" + string.Join(",", fields) + ") ";
+            return " (" + string.Join(" || ", fields) + ") ";
         }
 
         public override String SqlIsNull(String field, String nullValue)
         {
-            return " ifnull(" + field + "," + nullValue + ") ";
+            return " nvl(" + field + "," + nullValue + ") ";
         }
 
         public override String SqlSelect(String Tables, String wheres, String orderbys, params String[] fields)
@@ -184,10 +185,10 @@ namespace com.jalvanix.zmrunlib.appcom.common.db
         public override String SqlSelectStartLimit(int start, int count, String Tables, String wheres, String orderbys,
             params String[] fields)
         {
-            // Builds a paged query. An inner query numbers rows with RowNum and caps them at start
-            // + count, and an outer query keeps only rows numbered above start. For example, start
-            // 10 and count 20 give an inner cap of RowNum<=30 and an outer filter of rn>10, which
-            // returns rows 11 to 30.
+            // Builds a paged query. The innermost query filters and sorts, a query over it numbers
+            // the sorted rows with RowNum and caps them at start + count, and an outer query keeps
+            // only rows numbered above start. For example, start 10 and count 20 give a cap of
+            // RowNum<=30 and an outer filter of rn>10, which returns rows 11 to 30.
             String tbPart = Tables.Trim();
             String tbAlias = "IT";
             bool hasTbAlias = false;
@@ -201,10 +202,9 @@ namespace com.jalvanix.zmrunlib.appcom.common.db
             }
             
             
-            // A maxRow of zero or less adds no RowNum cap to the inner query.
+            // A maxRow of zero or less adds no RowNum cap.
             int maxRow = start + count;
             String sql = "select " + tbAlias + ".*";
-            sql += " ,RowNum  " + OracleRowNoFieldAlias + " ";
             sql += " from " + Tables;
             // Without an alias the table is aliased IT, so the "IT.*" select list resolves.
             if (!hasTbAlias)
@@ -212,28 +212,21 @@ namespace com.jalvanix.zmrunlib.appcom.common.db
                 sql += " " + tbAlias + " ";
             }
 
-            if (maxRow > 0)
+            if (!String.IsNullOrEmpty(wheres))
             {
-                if (!String.IsNullOrEmpty(wheres))
-                {
-                    sql += " where RowNum<=" + maxRow.ToString() + " and " + wheres;
-                }
-                else
-                {
-                    sql += " where RowNum<=" + maxRow.ToString() + " ";
-                }
-            }
-            else
-            {
-                if (!String.IsNullOrEmpty(wheres))
-                {
-                    sql += " where " + wheres;
-                }
+                sql += " where " + wheres;
             }
 
             if (!String.IsNullOrEmpty(orderbys))
             {
                 sql += " order by  " + orderbys;
+            }
+
+            // RowNum is given after the sort, so the rows are numbered in their sorted order.
+            sql = "select " + tbAlias + ".* ,RowNum  " + OracleRowNoFieldAlias + "  from ( " + sql + " ) " + tbAlias;
+            if (maxRow > 0)
+            {
+                sql += " where RowNum<=" + maxRow.ToString() + " ";
             }
 
             String wrapsql = "select ";
@@ -258,11 +251,11 @@ namespace com.jalvanix.zmrunlib.appcom.common.db
 
         public override String ProcessCommandText(String sql)
         {
-            // Every '@' in the text is rewritten to ':', so parameters written as @name bind with
-            // the ':' tag.
+            // Every '@' outside a quoted string literal is rewritten to ':', so parameters written
+            // as @name bind with the ':' tag.
             if (!StringUtil.IsNullOrEmpty(sql) && StringUtil.Contains(sql, "@"))
             {
-                return StringUtil.Replace(sql, "@", ":");
+                return Regex.Replace(sql, "'[^']*'|@", m => m.Value == "@" ? ":" : m.Value);
             }
             else
             {
