@@ -39,7 +39,7 @@ namespace Enyim.Caching.Memcached
     /// <summary>
     /// One TCP connection to a memcached server, opened on first use; one request at a time.
     /// </summary>
-    public class MemcachedNode
+    public class MemcachedNode : IDisposable
     {
         private readonly string host;
         private readonly int port;
@@ -85,6 +85,15 @@ namespace Enyim.Caching.Memcached
             }
         }
 
+        public void Dispose()
+        {
+            lock (this)
+            {
+                stream?.Dispose();
+                stream = null;
+            }
+        }
+
         private string ReadLine()
         {
             MemoryStream line = new MemoryStream();
@@ -104,7 +113,7 @@ namespace Enyim.Caching.Memcached
 
 namespace Enyim.Caching
 {
-    public class MemcachedClient
+    public class MemcachedClient : IDisposable
     {
         private readonly MemcachedNode node;
 
@@ -133,6 +142,11 @@ namespace Enyim.Caching
         public bool Remove(string key)
         {
             return node.Request("delete " + key, null, out _) == "DELETED";
+        }
+
+        public void Dispose()
+        {
+            node.Dispose();
         }
     }
 }

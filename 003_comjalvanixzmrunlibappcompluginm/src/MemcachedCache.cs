@@ -41,9 +41,9 @@ namespace com.jalvanix.zmrunlib.appcom.plugin.memcached
 			
 			objCache.ObjCache = memcachedClient;
 			objCache.IsSharedCache = share>0;
-			// TryAdd keeps whichever instance was stored first, but this call still returns its
-			// own new object if another thread added the key in between.
-			CacheInstanceDic.TryAdd(key, objCache);
+			// TryAdd keeps whichever instance was stored first; if another thread added the key in
+			// between, this call closes its own client and returns the stored instance.
+			if(!CacheInstanceDic.TryAdd(key, objCache)){memcachedClient.Dispose();return CacheInstanceDic[key];}
 			
 			return objCache;
 		}
