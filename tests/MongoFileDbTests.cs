@@ -42,7 +42,7 @@ public class MongoFileDbTests
         var table = Create().GetOrCreateDataBase("test" + Guid.NewGuid().ToString("N")).GetOrCreateCollection("records");
         table.InsertOne(new ZmHash() { { "name", "a" }, { "value", 1 } });
         table.InsertOne(new ZmHash() { { "name", "a" }, { "value", 2 } });
-        table.InsertOne(new ZmHash() { { "name", "b" }, { "value", 3 } });
+        table.InsertOne(new ZmHash() { { "name", "b" }, { "value", 3 }, { "big", 1765700000000L } });
         table.InsertOne(new ZmHash() { { "name", 7 }, { "value", 4 } });
 
         var found = table.FindByStringEqual("name", "a");
@@ -53,6 +53,7 @@ public class MongoFileDbTests
         table.UpdateByStringEqual("name", "a", new ZmHash() { { "value", 9 }, { "extra", "x" } });
         Assert.All(table.FindByStringEqual("name", "a"), h => Assert.Equal((9L, "x"), ((long)h["value"], h["extra"])));
         Assert.Equal(3L, table.FindByStringEqual("name", "b")[0]["value"]);
+        Assert.Equal(1765700000000L, table.FindByStringEqual("name", "b")[0]["big"]);
 
         table.DeleteByStringEqual("name", "a");
         Assert.Empty(table.FindByStringEqual("name", "a"));

@@ -140,6 +140,8 @@ namespace com.jalvanix.zmrunlib.appcom.common.db
                             json,
                             match => "\""+match.Groups["vname"].Value+"\""
                         );
+            // NumberLong(5) and NumberLong("1765700000000") become plain numbers
+            json1 = Regex.Replace(json1, "NumberLong\\(\\\"?(?<num>-?\\d+)\\\"?\\)", "${num}");
             return json1.JsonToHash();
         }
         public override void InsertOne(FileDbCollection fileDbCollection, ZmHash hash)
