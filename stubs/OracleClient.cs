@@ -1,7 +1,6 @@
 // Stand-in for the Oracle client (Oracle.ManagedDataAccess.Client), which needs an Oracle server
 // that can't run here: only the members that OracleProvider calls. It hands the SQL on to SQLite;
 // the Data Source names the SQLite database file.
-using System;
 using System.Data;
 using System.Data.Common;
 using Microsoft.Data.Sqlite;
@@ -12,7 +11,6 @@ namespace Oracle.ManagedDataAccess.Client
     {
         Blob,
         Date,
-        Single,
         Int32,
         Int64,
         Decimal,
@@ -58,13 +56,6 @@ namespace Oracle.ManagedDataAccess.Client
             }
         }
 
-        /// <summary>Oracle's Single, bound here as Real, holds a value in single precision.</summary>
-        public override object Value
-        {
-            get => base.Value;
-            set => base.Value = SqliteType == SqliteType.Real && value is not (null or DBNull) ? Convert.ToSingle(value) : value;
-        }
-
         /// <summary>SQLite binds input only; the direction is kept for the caller.</summary>
         public new ParameterDirection Direction { get; set; } = ParameterDirection.Input;
     }
@@ -90,7 +81,6 @@ namespace Oracle.ManagedDataAccess.Client
             SqliteType sqliteType = type switch
             {
                 OracleDbType.Blob => SqliteType.Blob,
-                OracleDbType.Single => SqliteType.Real,
                 OracleDbType.Int32 or OracleDbType.Int64 => SqliteType.Integer,
                 _ => SqliteType.Text,
             };
