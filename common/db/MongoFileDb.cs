@@ -1,7 +1,6 @@
 using MongoDB.Bson;
 using MongoDB.Driver;
 using System;
-using System.Collections.Generic;
 using System.Text.RegularExpressions;
 using com.jalvanix.zmrunlib.appcom.common.framework;
 using com.jalvanix.zmrunlib.appcom.common.util;
@@ -22,16 +21,16 @@ namespace com.jalvanix.zmrunlib.appcom.common.db
             // Defaults to a local server on the standard port. An empty host or a port of zero or
             // below keeps these defaults.
             string host = "127.0.0.1";
-            string host1 = connectionConfig.GetStringValue("host");
-            if (!string.IsNullOrEmpty(host1))
+            string configHost = connectionConfig.GetStringValue("host");
+            if (!string.IsNullOrEmpty(configHost))
             {
-                host = host1;
+                host = configHost;
             }
             int port = 27017;
-            int port1 = connectionConfig.GetIntValue("port");
-            if (port1 > 0)
+            int configPort = connectionConfig.GetIntValue("port");
+            if (configPort > 0)
             {
-                port = port1;
+                port = configPort;
             }
             // The URI holds only host and port, so the connection carries no credentials or other
             // options.
@@ -136,13 +135,13 @@ namespace com.jalvanix.zmrunlib.appcom.common.db
             var json = bsonDoc.ToJson();
             //将ObjectId把引号补充上
             var regex = new Regex("ObjectId\\(\\\"(?<vname>\\w+)\\\"\\)");
-            var json1 = regex.Replace(
+            var plainJson = regex.Replace(
                             json,
                             match => "\""+match.Groups["vname"].Value+"\""
                         );
             // NumberLong(5) and NumberLong("1765700000000") become plain numbers
-            json1 = Regex.Replace(json1, "NumberLong\\(\\\"?(?<num>-?\\d+)\\\"?\\)", "${num}");
-            return json1.JsonToHash();
+            plainJson = Regex.Replace(plainJson, "NumberLong\\(\\\"?(?<num>-?\\d+)\\\"?\\)", "${num}");
+            return plainJson.JsonToHash();
         }
         public override void InsertOne(FileDbCollection fileDbCollection, ZmHash hash)
         {
@@ -160,24 +159,24 @@ namespace com.jalvanix.zmrunlib.appcom.common.db
             // Uses the same equality filter as FindByStringEqual, so the records updated are the
             // ones that call would return.
             var filter = Builders<BsonDocument>.Filter.Eq(key, val);
-            var un=Builders<BsonDocument>.Update;
+            var updateBuilder=Builders<BsonDocument>.Update;
             // Stays null when values has no keys, and UpdateMany is then called with no update
             // definition.
-            UpdateDefinition<BsonDocument> un1 = null;
+            UpdateDefinition<BsonDocument> update = null;
             // Each key adds another $set to the same definition, so all fields change in one
             // UpdateMany call on every matching record.
-            foreach( var kCur in values.Keys)
+            foreach( var field in values.Keys)
             {
-                if (un1 == null)
+                if (update == null)
                 {
-                    un1 = un.Set(kCur, values[kCur]);
+                    update = updateBuilder.Set(field, values[field]);
                 }
                 else
                 {
-                    un1=un1.Set(kCur, values[kCur]);
+                    update=update.Set(field, values[field]);
                 }
             }
-            GetDbCollection(fileDbCollection).UpdateMany(filter, un1);
+            GetDbCollection(fileDbCollection).UpdateMany(filter, update);
         }
         public override void DeleteByStringEqual(FileDbCollection fileDbCollection, string key, string val)
         {

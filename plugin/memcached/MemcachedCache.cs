@@ -4,29 +4,28 @@ using Enyim.Caching.Configuration;
 using Enyim.Caching.Memcached;
 using System.Collections.Concurrent;
 using Microsoft.Extensions.Logging;
-using System.Collections.Generic;
 using com.jalvanix.zmrunlib.appcom.common.framework;
 
 namespace com.jalvanix.zmrunlib.appcom.plugin.memcached
 {
 	public class MemcachedCache : BaseCache
 	{
-		private static readonly ILoggerFactory _loggerFacotry = new LoggerFactory();
+		private static readonly ILoggerFactory _loggerFactory = new LoggerFactory();
 		//必须是单体对象缓存，否则在nginx并发压力的时候会使memcached的连接数持续增长导致瞬间就全部memcached的连接数
         public static ConcurrentDictionary<string, MemcachedCache> CacheInstanceDic = new ConcurrentDictionary<string, MemcachedCache>();
         public MemcachedClient ObjCache {get;set;}
 		public static BaseCache CreateByConfig(ZmHash cacheConfig){
 			string host = "127.0.0.1";
-			string host_code = cacheConfig.GetStringValue("host");
-			if(!string.IsNullOrEmpty(host_code)){host = host_code;}
+			string configHost = cacheConfig.GetStringValue("host");
+			if(!string.IsNullOrEmpty(configHost)){host = configHost;}
 			
 			int port = 11211;
-			int port_code = cacheConfig.GetIntValue("port");
-			if(port_code>0){port = port_code;}
+			int configPort = cacheConfig.GetIntValue("port");
+			if(configPort>0){port = configPort;}
 			
 			int share = 0;
-			int share_code = cacheConfig.GetIntValue("share");
-			if(share_code>0){share = share_code;}
+			int configShare = cacheConfig.GetIntValue("share");
+			if(configShare>0){share = configShare;}
 			
 			string key = host+"__"+port.ToString()+"__"+share.ToString();
 			// Returns the pooled instance so that repeated calls reuse one client instead of
@@ -36,8 +35,8 @@ namespace com.jalvanix.zmrunlib.appcom.plugin.memcached
 			MemcachedCache objCache = new MemcachedCache();
 			MemcachedClientOptions memcachedOptions = new MemcachedClientOptions();
 			memcachedOptions.AddServer(host, port);
-			MemcachedClientConfiguration memcachedClientConfiguration = new MemcachedClientConfiguration(_loggerFacotry,memcachedOptions);
-			var memcachedClient = new MemcachedClient(_loggerFacotry, memcachedClientConfiguration);
+			MemcachedClientConfiguration memcachedClientConfiguration = new MemcachedClientConfiguration(_loggerFactory,memcachedOptions);
+			var memcachedClient = new MemcachedClient(_loggerFactory, memcachedClientConfiguration);
 			
 			objCache.ObjCache = memcachedClient;
 			objCache.IsSharedCache = share>0;
