@@ -2,7 +2,6 @@ using System;
 using System.Data.Common;
 using System.Text.RegularExpressions;
 using Oracle.ManagedDataAccess.Client;
-using com.jalvanix.zmrunlib.appcom.common.db;
 using com.jalvanix.zmrunlib.appcom.common.framework;
 using com.jalvanix.zmrunlib.appcom.common.util;
 

@@ -1,9 +1,6 @@
-using RabbitMQ;
 using RabbitMQ.Client;
 using System;
-using System.ComponentModel.DataAnnotations;
 using System.Linq;
-using System.Net.Http;
 using System.Text;
 using com.jalvanix.zmrunlib.appcom.common.framework;
 
@@ -129,7 +126,7 @@ namespace com.jalvanix.zmrunlib.appcom.plugin.rabbitmsgqueue
             // Producer setup reuses the consumer connection and then declares the queue. A
             // declaration that fails leaves the open channel in place, but createQueueOk is false
             // and the error text is kept for the caller.
-            RabbitMsgQueue mq = CreateConsumerQueue(queueName, config); ;
+            RabbitMsgQueue mq = CreateConsumerQueue(queueName, config);
             if (mq.createQueueOk)
             {
                 try
