@@ -214,7 +214,7 @@ namespace com.jalvanix.zmrunlib.appcom.plugin.rabbitmsgqueue
         }
         public override string? GetStringMessage(ZmHash config)
         {
-            byte[] body = this.GetByteArrayMessage(config)!;
+            byte[]? body = this.GetByteArrayMessage(config);
             // A null here means the queue was empty when it was read.
             if (body == null)
             {
