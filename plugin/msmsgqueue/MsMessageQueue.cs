@@ -45,14 +45,18 @@ public class MsMessageQueue
 		}
 	}
 
-	public override string GetStringMessage(ZmHash config) {
-		Message m = null;
+	/// <summary>The oldest message, or null when none comes within the minute.</summary>
+	private Message ReceiveOrNull() {
 		try {
-			m = queue.Receive(new TimeSpan(0, 1, 0)); // 等待一分钟
+			return queue.Receive(new TimeSpan(0, 1, 0)); // 等待一分钟
 		}
 		catch (MessageQueueException e) when (e.MessageQueueErrorCode == MessageQueueErrorCode.IOTimeout) {
-			// no message within the minute
+			return null;
 		}
+	}
+
+	public override string GetStringMessage(ZmHash config) {
+		Message m = ReceiveOrNull();
 		if (m is null) {
 			return null;
 		}
@@ -70,13 +74,7 @@ public class MsMessageQueue
 	}
 
 	public override byte[] GetByteArrayMessage(ZmHash config) {
-		Message m = null;
-		try {
-			m = queue.Receive(new TimeSpan(0, 1, 0)); // 等待一分钟
-		}
-		catch (MessageQueueException e) when (e.MessageQueueErrorCode == MessageQueueErrorCode.IOTimeout) {
-			// no message within the minute
-		}
+		Message m = ReceiveOrNull();
 		if (m is null) {
 			return null;
 		}
